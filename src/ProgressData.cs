@@ -1,0 +1,6 @@
+public class ProgressData
+{
+    public int Progress;
+    public int TotalProgress;
+    public string PatchData;
+}
