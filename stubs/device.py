@@ -67,7 +67,10 @@ class Device:
                 return
             if header[0] == EOT:
                 eots += 1
-                self.send(NAK) if eots == 1 else self.send(ACK, C)
+                if eots == 1:
+                    self.send(NAK)
+                else:
+                    self.send(ACK, C)
                 continue
             block = self.packet(header[0])
             if block is None:

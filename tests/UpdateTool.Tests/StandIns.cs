@@ -66,6 +66,13 @@ public sealed class StandIns : IDisposable
         Device.StandardOutput.ReadLine();
     }
 
+    /// <summary>Links a device stand-in under Folder, out of the port list's sight.</summary>
+    public string PlugInFolder(params string[] options)
+    {
+        Plug(Path.Combine(Folder, "tty"), options);
+        return Path.Combine(Folder, "tty");
+    }
+
     /// <summary>Stops the device stand-in as a person pulls the cable: it removes its link.</summary>
     public void Unplug()
     {

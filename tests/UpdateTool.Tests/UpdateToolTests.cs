@@ -63,8 +63,7 @@ public class DeviceTests
     public void VersionCheckReadsTheDeviceAnswer()
     {
         using var standIns = new StandIns();
-        string link = Path.Combine(standIns.Folder, "tty");
-        standIns.Plug(link, "--type", "model-b", "--desc", "Model B", "--versions", "1.2.0", "1.3.0", "1.4.0");
+        string link = standIns.PlugInFolder("--type", "model-b", "--desc", "Model B", "--versions", "1.2.0", "1.3.0", "1.4.0");
         new GameObject("Port").AddComponent<WindowSerialPortManager>();
         ModelManager model = Singleton<ModelManager>.Instance;
 
@@ -106,8 +105,7 @@ public class TransferTests
     public void SentFileArrivesWholeAndSetsThePartVersion()
     {
         using var standIns = new StandIns();
-        string link = Path.Combine(standIns.Folder, "tty");
-        standIns.Plug(link);
+        string link = standIns.PlugInFolder();
         string file = Path.Combine(standIns.Folder, "course_1.2.0.db");
         File.WriteAllBytes(file, RandomNumberGenerator.GetBytes(2500));
 
@@ -128,8 +126,7 @@ public class TransferTests
     public void SendFailsWhenTheReceiverNeverAnswers()
     {
         using var standIns = new StandIns();
-        string link = Path.Combine(standIns.Folder, "tty");
-        standIns.Plug(link);
+        string link = standIns.PlugInFolder();
         string file = Path.Combine(standIns.Folder, "course_1.2.0.db");
         File.WriteAllBytes(file, new byte[10]);
 
