@@ -33,6 +33,7 @@ public class WindowSerialPortManager : MonoBehaviour
     /// </summary>
     void CheckVersion(string portName)
     {
+        ModelManager model = Singleton<ModelManager>.Instance;
         SerialPortManager serialPort = new SerialPortManager();
         try
         {
@@ -45,12 +46,11 @@ public class WindowSerialPortManager : MonoBehaviour
             {
                 lines[i] = serialPort.ReadLine();
                 ProgressData progress = new ProgressData { Progress = i + 1, TotalProgress = lines.Length, PatchData = "Version Checking" };
-                Singleton<ModelManager>.Instance.Enqueue(() => Singleton<ModelManager>.Instance.ProgressData.Set(progress));
+                model.Enqueue(() => model.ProgressData.Set(progress));
             }
 
-            Singleton<ModelManager>.Instance.Enqueue(() =>
+            model.Enqueue(() =>
             {
-                ModelManager model = Singleton<ModelManager>.Instance;
                 model.DeviceType.Set(JsonConvert.DeserializeObject<ModelManager.DEVICE_TYPE>(lines[0]));
                 model.DeviceVersionInfoDB.Set(JsonConvert.DeserializeObject<VersionInfo>(lines[3]));
                 model.DeviceVerionInfoImage.Set(JsonConvert.DeserializeObject<VersionInfo>(lines[2]));

@@ -24,11 +24,12 @@ namespace UnityEngine
     {
         public GameObject gameObject;
         internal bool awoken, started;
-        internal readonly List<Coroutine> coroutines = new List<Coroutine>();
     }
 
     public class MonoBehaviour : Component
     {
+        internal readonly List<Coroutine> coroutines = new List<Coroutine>();
+
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (!gameObject.activeSelf)
@@ -139,12 +140,12 @@ namespace UnityEngine
                 Send(component, "Start");
             }
             foreach (var component in list.Where(c => c.gameObject.activeSelf)) Send(component, "Update");
-            foreach (var component in list.Where(c => c.gameObject.activeSelf))
+            foreach (var behaviour in list.OfType<MonoBehaviour>().Where(c => c.gameObject.activeSelf))
             {
                 Coroutine[] coroutines;
-                lock (component.coroutines) coroutines = component.coroutines.ToArray();
+                lock (behaviour.coroutines) coroutines = behaviour.coroutines.ToArray();
                 foreach (var coroutine in coroutines)
-                    if (!coroutine.wait()) coroutine.Step((MonoBehaviour)component);
+                    if (!coroutine.wait()) coroutine.Step(behaviour);
             }
             Input.pressed = null;
         }
