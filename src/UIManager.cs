@@ -456,6 +456,8 @@ public class UIManager : Singleton<UIManager>
                 InfoText.text = "Your device is on the latest version.";
             }
         }
+        // Only the first check after an update is its recheck; a device plugged in later is checked afresh.
+        IsRunUpdate = false;
         // Runs last so a network warning replaces any message set above.
         if (!Singleton<ModelManager>.Instance.IsNetwork.Get())
         {
@@ -470,13 +472,16 @@ public class UIManager : Singleton<UIManager>
         {
             UpdateUI();
         }
-        // This message replaces any text UpdateUI just set.
+        // The network warning replaces any text UpdateUI just set; the cable prompt shows only before a device is read.
         if (!IsNetwork)
         {
             InfoText.text = "<color=#FFC000>Network not found / Please connect to the network and use it.</color>";
             return;
         }
-        InfoText.text = "<b>Connect your device with a USB-C Cable</b>";
+        if (!IsDeviceVersionUpdate)
+        {
+            InfoText.text = "<b>Connect your device with a USB-C Cable</b>";
+        }
     }
 
     private void Update()
@@ -584,6 +589,7 @@ public class UIManager : Singleton<UIManager>
                 if (!sender.Send(CoursePath))
                 {
                     Debug.Log("error");
+                    serialPort.Close();
                     return false;
                 }
                 serialPort.Close();
@@ -613,6 +619,7 @@ public class UIManager : Singleton<UIManager>
                 if (!sender.Send(IMGPath))
                 {
                     Debug.Log("error");
+                    serialPort.Close();
                     return false;
                 }
                 serialPort.Close();
@@ -642,6 +649,7 @@ public class UIManager : Singleton<UIManager>
                 if (!sender.Send(FirmwarePath))
                 {
                     Debug.Log("error");
+                    serialPort.Close();
                     return false;
                 }
                 serialPort.Close();
@@ -659,7 +667,8 @@ public class UIManager : Singleton<UIManager>
         yield return new WaitUntil(() => task.IsCompleted);
 
         // 에러 체크
-        if (task.IsFaulted || !task.Result)
+        // A stopped update also returns false; it goes to the Stop branch below, which resets IsStop.
+        if (task.IsFaulted || (!task.Result && !YModemSender.IsStop))
         {
             if (!task.IsFaulted)
             {

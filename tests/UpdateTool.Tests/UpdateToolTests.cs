@@ -158,6 +158,11 @@ public class UpdateTests
         StandIns.RunUntilScreen("IMG Ver 1.1.0 / latest version (1.1.0)", "Buttons: ReUpdateButton FinishButton",
             "Info: <b>Update completed. You may now safely unplug your device</b>");
         Assert.Equal(new[] { "model-a_1.1.0.img" }, Directory.GetFiles(Path.Combine(standIns.Folder, "out")).Select(Path.GetFileName));
+
+        standIns.Unplug();
+        StandIns.RunUntilScreen("Firmware Ver -");
+        standIns.Plug("/dev/ttyUSB0", "--versions", "1.0.0", "1.1.0", "1.1.0");
+        StandIns.RunUntilScreen("Firmware Ver <color=red>1.0.0</color> / Update required (<color=#00B050>1.1.0</color>) ", "Info: Update required");
     }
 
     [Fact]
@@ -170,15 +175,21 @@ public class UpdateTests
         Assert.Equal(3, Directory.GetFiles(Path.Combine(standIns.Folder, "out")).Length);
     }
 
-    [Fact]
-    public void StopEndsTheTransferWithAnError()
+    [Theory]
+    [InlineData("Course DB", "1.0.0", "1.0.0", "1.0.0")]
+    [InlineData("IMG", "1.1.0", "1.0.0", "1.1.0")]
+    public void StopEndsTheTransferWithAnError(string part, string firmware, string image, string db)
     {
-        using var standIns = Scene("Update required", "1.0.0", "1.0.0", "1.0.0");
+        using var standIns = Scene("Update required", firmware, image, db);
         Player.Type("UpdateButton");
-        StandIns.RunUntil(() => Player.Screen().Contains("Course DB Updating"));
+        StandIns.RunUntil(() => Player.Screen().Contains(part + " Updating"));
         Player.Type("StopButton");
         StandIns.RunUntilScreen("Buttons: FinishCenterButton", "Progress: 0%", "Info: Update Error / Try Again");
         Assert.Empty(Directory.GetFiles(Path.Combine(standIns.Folder, "out")));
+        Assert.Equal("Stop", Singleton<ModelManager>.Instance.ProgressData.Get().PatchData);
+        Assert.False(YModemSender.IsStop);
+        string port = new FileInfo("/dev/ttyUSB0").LinkTarget;
+        Assert.DoesNotContain(port, Directory.GetFiles("/proc/self/fd").Select(fd => new FileInfo(fd).LinkTarget));
     }
 }
 
