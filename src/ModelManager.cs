@@ -14,8 +14,8 @@ public class ModelManager : Singleton<ModelManager>
     }
 
     public ModelData<DEVICE_TYPE> DeviceType = new ModelData<DEVICE_TYPE>();
-    public ModelData<VersionInfo> DeviceVerionInfoFirmware = new ModelData<VersionInfo>();
-    public ModelData<VersionInfo> DeviceVerionInfoImage = new ModelData<VersionInfo>();
+    public ModelData<VersionInfo> DeviceVersionInfoFirmware = new ModelData<VersionInfo>();
+    public ModelData<VersionInfo> DeviceVersionInfoImage = new ModelData<VersionInfo>();
     public ModelData<VersionInfo> DeviceVersionInfoDB = new ModelData<VersionInfo>();
     public ModelData<Root> LocalVersion = new ModelData<Root>();
     public ModelData<VersionInfo> LocalVersionInfoDB = new ModelData<VersionInfo>();

@@ -64,7 +64,7 @@ public class UIManager : Singleton<UIManager>
     private void OnEnable()
     {
         Singleton<ModelManager>.Instance.DeviceType.UpdateAction += UpdateDeviceType;
-        Singleton<ModelManager>.Instance.DeviceVerionInfoFirmware.UpdateAction += OnDeviceVersionUpdate;
+        Singleton<ModelManager>.Instance.DeviceVersionInfoFirmware.UpdateAction += OnDeviceVersionUpdate;
         Singleton<ModelManager>.Instance.LocalVersion.UpdateAction += OnLocalVersionUpdate;
         Singleton<ModelManager>.Instance.IsNetwork.UpdateAction += OnNetworkUpdate;
         Singleton<ModelManager>.Instance.ProgressData.UpdateAction += OnProgressUpdate;
@@ -72,7 +72,7 @@ public class UIManager : Singleton<UIManager>
     private void OnDisable()
     {
         Singleton<ModelManager>.Instance.DeviceType.UpdateAction -= UpdateDeviceType;
-        Singleton<ModelManager>.Instance.DeviceVerionInfoFirmware.UpdateAction -= OnDeviceVersionUpdate;
+        Singleton<ModelManager>.Instance.DeviceVersionInfoFirmware.UpdateAction -= OnDeviceVersionUpdate;
         Singleton<ModelManager>.Instance.LocalVersion.UpdateAction -= OnLocalVersionUpdate;
         Singleton<ModelManager>.Instance.IsNetwork.UpdateAction -= OnNetworkUpdate;
         Singleton<ModelManager>.Instance.ProgressData.UpdateAction -= OnProgressUpdate;
@@ -374,8 +374,8 @@ public class UIManager : Singleton<UIManager>
         VersionInfo LocalVersionInfoDB = Singleton<ModelManager>.Instance.LocalVersionInfoDB.Get();
         
         VersionInfo DeviceVersionInfoDB = Singleton<ModelManager>.Instance.DeviceVersionInfoDB.Get();
-        VersionInfo DeviceVersionInfoFirmware = Singleton<ModelManager>.Instance.DeviceVerionInfoFirmware.Get();
-        VersionInfo DeviceVersionInfoImage = Singleton<ModelManager>.Instance.DeviceVerionInfoImage.Get();
+        VersionInfo DeviceVersionInfoFirmware = Singleton<ModelManager>.Instance.DeviceVersionInfoFirmware.Get();
+        VersionInfo DeviceVersionInfoImage = Singleton<ModelManager>.Instance.DeviceVersionInfoImage.Get();
 
         bool IsUpdateRequired = false;
 

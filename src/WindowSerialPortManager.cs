@@ -53,8 +53,8 @@ public class WindowSerialPortManager : MonoBehaviour
             {
                 model.DeviceType.Set(JsonConvert.DeserializeObject<ModelManager.DEVICE_TYPE>(lines[0]));
                 model.DeviceVersionInfoDB.Set(JsonConvert.DeserializeObject<VersionInfo>(lines[3]));
-                model.DeviceVerionInfoImage.Set(JsonConvert.DeserializeObject<VersionInfo>(lines[2]));
-                model.DeviceVerionInfoFirmware.Set(JsonConvert.DeserializeObject<VersionInfo>(lines[1]));
+                model.DeviceVersionInfoImage.Set(JsonConvert.DeserializeObject<VersionInfo>(lines[2]));
+                model.DeviceVersionInfoFirmware.Set(JsonConvert.DeserializeObject<VersionInfo>(lines[1]));
             });
         }
         catch (Exception ex)

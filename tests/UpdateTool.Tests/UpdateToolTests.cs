@@ -68,12 +68,12 @@ public class DeviceTests
         ModelManager model = Singleton<ModelManager>.Instance;
 
         SerialPortManager.defaultPortName = link;
-        StandIns.RunUntil(() => model.DeviceVerionInfoFirmware.Get() != null);
+        StandIns.RunUntil(() => model.DeviceVersionInfoFirmware.Get() != null);
 
         Assert.Equal("model-b", model.DeviceType.Get().name);
         Assert.Equal("Model B", model.DeviceType.Get().desc);
-        Assert.Equal("1.2.0", model.DeviceVerionInfoFirmware.Get().current_version);
-        Assert.Equal("1.3.0", model.DeviceVerionInfoImage.Get().current_version);
+        Assert.Equal("1.2.0", model.DeviceVersionInfoFirmware.Get().current_version);
+        Assert.Equal("1.3.0", model.DeviceVersionInfoImage.Get().current_version);
         Assert.Equal("1.4.0", model.DeviceVersionInfoDB.Get().current_version);
         ProgressData progress = model.ProgressData.Get();
         Assert.Equal((4, 4, "Version Checking"), (progress.Progress, progress.TotalProgress, progress.PatchData));
