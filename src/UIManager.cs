@@ -330,8 +330,7 @@ public class UIManager : Singleton<UIManager>
         {
             // Gives one decimal: Progress 1234 of 5000 is 1000*1234/5000 = 246, then 24.6.
             float number = 1000L * progress.Progress / progress.TotalProgress / 10f;
-            string number2 = $"{number:F1}";
-            InfoText.text = progress.PatchData + " Updating " + $"<color=#FFC000>({number2}%)</color>" + $"\n<color=red>(Caution) Do not remove USB cord until update has finished.</color>";
+            InfoText.text = progress.PatchData + " Updating " + $"<color=#FFC000>({number:F1}%)</color>" + $"\n<color=red>(Caution) Do not remove USB cord until update has finished.</color>";
         }
         else
         {
