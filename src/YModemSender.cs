@@ -40,8 +40,8 @@ public class YModemSender
         byte[] fileInfo = new byte[PacketSize];
         // The name and decimal length are separated by a NUL; the rest of the 128 bytes stays
         // zero.
-        string fileNameLength = $"{fileName}\0{fileLength}";
-        System.Text.Encoding.ASCII.GetBytes(fileNameLength, 0, fileNameLength.Length, fileInfo, 0);
+        string fileNameAndLength = $"{fileName}\0{fileLength}";
+        System.Text.Encoding.ASCII.GetBytes(fileNameAndLength, 0, fileNameAndLength.Length, fileInfo, 0);
         SendPacket(SOH, blockNumber, fileInfo);
 
         if (!WaitReceiver(ACK)) return false;
